@@ -106,8 +106,10 @@ namespace BuilderToolkit
 				else if (ghost != null && ghost.activeSelf)
 				{
 					HeightLocked = true;
-					LockedHeight = ghost.transform.position.y;
-					ShowMessage(string.Format("Height lock: {0:0.00} m", LockedHeight));
+					// The vertical nudge is added on top of the lock, so it is left out of it and
+					// the ghost stays at its current height.
+					LockedHeight = ghost.transform.position.y - NudgeOffset.y;
+					ShowMessage(string.Format("Height lock: {0:0.00} m", ghost.transform.position.y));
 				}
 			}
 
