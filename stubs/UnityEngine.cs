@@ -347,7 +347,7 @@ namespace UnityEngine
         public bool wordWrap { get; set; }
 
         /// <summary>One line of the font's height for each line of the text.</summary>
-        public float CalcHeight(GUIContent content, float width) => (content.text.Split('\n').Length) * (fontSize + 4f);
+        public float CalcHeight(GUIContent content, float width) => content.text.Split('\n').Length * (fontSize + 4f);
     }
 
     public class GUISkin
