@@ -80,10 +80,10 @@ internal static class BuildHud
         var height = _label.CalcHeight(content, 324f);
         var helpHeight = help != null ? _dim.CalcHeight(new GUIContent(help), 324f) + 6f : 0f;
 
-        var pos2 = ModConfig.HudPosition.Value;
+        var panelPos = ModConfig.HudPosition.Value;
         // 16 adds the 8 px top and bottom padding; helpHeight already includes the 6 px gap above
         // the help text.
-        var rect = new Rect(pos2.x, pos2.y, 340f, height + helpHeight + 16f);
+        var rect = new Rect(panelPos.x, panelPos.y, 340f, height + helpHeight + 16f);
 
         GUI.Box(rect, GUIContent.none, _box);
         GUI.Label(new Rect(rect.x + 8f, rect.y + 8f, 324f, height), text, _label);
