@@ -12,7 +12,7 @@ namespace BuilderToolkit
 		public static ConfigEntry<bool> Enabled;
 
 		public static ConfigEntry<float> NudgeStep;
-		public static ConfigEntry<float> FineNudgeMultiplier;
+		public static ConfigEntry<float> FineMultiplier;
 		public static ConfigEntry<float> FineRotationStep;
 		public static ConfigEntry<string> GridSizes;
 		public static ConfigEntry<bool> GridSnapsHeight;
@@ -65,7 +65,7 @@ namespace BuilderToolkit
 				new ConfigDescription("Meters moved per nudge key press.", new AcceptableValueRange<float>(0.01f, 2f)));
 			// This scales both NudgeStep and FineRotationStep. At the defaults a fine nudge is 0.1
 			// * 0.1 = 0.01 m and a fine rotation is 5 * 0.1 = 0.5 degrees.
-			FineNudgeMultiplier = cfg.Bind("2 - Placement", "FineMultiplier", 0.1f,
+			FineMultiplier = cfg.Bind("2 - Placement", "FineMultiplier", 0.1f,
 				new ConfigDescription("Nudge/rotation step multiplier while holding the fine modifier key.", new AcceptableValueRange<float>(0.01f, 1f)));
 			FineRotationStep = cfg.Bind("2 - Placement", "FineRotationStep", 5f,
 				new ConfigDescription("Degrees added per fine-rotate key press (on top of vanilla scroll rotation).", new AcceptableValueRange<float>(0.1f, 90f)));

@@ -62,7 +62,7 @@ namespace BuilderToolkit
 			}
 			var ghost = player.m_placementGhost;
 
-			float fine = GameState.KeyHeld(ModConfig.KeyFineModifier.Value) ? ModConfig.FineNudgeMultiplier.Value : 1f;
+			float fine = GameState.KeyHeld(ModConfig.KeyFineModifier.Value) ? ModConfig.FineMultiplier.Value : 1f;
 			float step = ModConfig.NudgeStep.Value * fine;
 			Vector3 forward = CameraAxisForward();
 			// This is the forward axis turned a quarter turn in the XZ plane. Forward (0,0,1)
